@@ -1,3 +1,4 @@
+using System;
 using System.ComponentModel;
 using System.Reflection;
 using System.ServiceProcess;
@@ -61,6 +62,7 @@ namespace Telrino.OnTime.Services
 
             _fieldChangeAlertQueueWorker.Start();
             _alertQueueWorker.Start();
+            Console.WriteLine(ServiceName + " started");
         }
 
         /// <summary>
@@ -70,6 +72,7 @@ namespace Telrino.OnTime.Services
         {
             _fieldChangeAlertQueueWorker.Stop();
             _alertQueueWorker.Stop();
+            Console.WriteLine(ServiceName + " stopped");
             base.OnStop();
         }
         #endregion
