@@ -22,8 +22,7 @@ namespace Telrino.OnTime.Services.Tests
         {
             Db.Execute(@"TRUNCATE Users, CustomerContacts, Defects, Fields, Filters, FilterCriteria, NotificationLists, NotificationListDetails,
                          EmailTemplates, Alerts, AlertItems, FieldChangeAlertQueue RESTART IDENTITY");
-            foreach (var file in Directory.GetFiles(MailDir))
-                File.Delete(file);
+            Mails();
         }
 
         public static void Sql(string sql, params object[] values)
@@ -37,7 +36,7 @@ namespace Telrino.OnTime.Services.Tests
         }
 
         /// <summary>
-        /// Each stored mail as its envelope recipients (X-RcptTo) and its whole text.
+        /// Takes each stored mail, as its envelope recipients (X-RcptTo) and its whole text.
         /// </summary>
         public static List<KeyValuePair<string, string>> Mails()
         {
@@ -47,6 +46,7 @@ namespace Telrino.OnTime.Services.Tests
                 var text = File.ReadAllText(file);
                 var start = text.IndexOf("X-RcptTo: ", StringComparison.Ordinal) + 10;
                 mails.Add(new KeyValuePair<string, string>(text.Substring(start, text.IndexOf('\n', start) - start).Trim(), text));
+                File.Delete(file);
             }
             return mails;
         }
