@@ -7,22 +7,17 @@
 CREATE TABLE Users (UserId serial PRIMARY KEY, FirstName text, LastName text, Email text);
 CREATE TABLE CustomerContacts (CustomerContactId serial PRIMARY KEY, FirstName text, LastName text, Email text);
 
-CREATE TABLE Defects (DefectId serial PRIMARY KEY, Name text, Status text,
-    AssignedToId integer NOT NULL DEFAULT 0, CreatedById integer NOT NULL DEFAULT 0, LastUpdatedById integer NOT NULL DEFAULT 0,
-    ReportedById integer NOT NULL DEFAULT 0, ReportedByCustomerContactId integer NOT NULL DEFAULT 0,
-    LastUpdatedDateTime timestamp NOT NULL DEFAULT localtimestamp);
-CREATE TABLE Features (FeatureId serial PRIMARY KEY, Name text, Status text,
-    AssignedToId integer NOT NULL DEFAULT 0, CreatedById integer NOT NULL DEFAULT 0, LastUpdatedById integer NOT NULL DEFAULT 0,
-    ReportedById integer NOT NULL DEFAULT 0, ReportedByCustomerContactId integer NOT NULL DEFAULT 0,
-    LastUpdatedDateTime timestamp NOT NULL DEFAULT localtimestamp);
-CREATE TABLE Tasks (TaskId serial PRIMARY KEY, Name text, Status text,
-    AssignedToId integer NOT NULL DEFAULT 0, CreatedById integer NOT NULL DEFAULT 0, LastUpdatedById integer NOT NULL DEFAULT 0,
-    ReportedById integer NOT NULL DEFAULT 0, ReportedByCustomerContactId integer NOT NULL DEFAULT 0,
-    LastUpdatedDateTime timestamp NOT NULL DEFAULT localtimestamp);
-CREATE TABLE Incidents (IncidentId serial PRIMARY KEY, Name text, Status text,
-    AssignedToId integer NOT NULL DEFAULT 0, CreatedById integer NOT NULL DEFAULT 0, LastUpdatedById integer NOT NULL DEFAULT 0,
-    ReportedById integer NOT NULL DEFAULT 0, ReportedByCustomerContactId integer NOT NULL DEFAULT 0,
-    LastUpdatedDateTime timestamp NOT NULL DEFAULT localtimestamp);
+-- One table per item type, each with the same columns: Defects (DefectId), Features, Tasks, Incidents.
+DO $$
+DECLARE itemType text;
+BEGIN
+    FOREACH itemType IN ARRAY ARRAY['Defect', 'Feature', 'Task', 'Incident'] LOOP
+        EXECUTE format('CREATE TABLE %1$ss (%1$sId serial PRIMARY KEY, Name text, Status text,
+            AssignedToId integer NOT NULL DEFAULT 0, CreatedById integer NOT NULL DEFAULT 0, LastUpdatedById integer NOT NULL DEFAULT 0,
+            ReportedById integer NOT NULL DEFAULT 0, ReportedByCustomerContactId integer NOT NULL DEFAULT 0,
+            LastUpdatedDateTime timestamp NOT NULL DEFAULT localtimestamp)', itemType);
+    END LOOP;
+END $$;
 
 CREATE TABLE Fields (FieldId serial PRIMARY KEY, ItemType integer NOT NULL, Label text NOT NULL, ColumnName text NOT NULL);
 
