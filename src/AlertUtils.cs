@@ -44,7 +44,7 @@ namespace Telrino.OnTime.Services
             }
 
             var cc = _customerContacts.GetByCustomerContactId(int.Parse(value), true);
-            return cc.Email;
+            return cc == null ? string.Empty : cc.Email;
         }
 
         public string GetCustomerContactEmailAddress(OnTimeItem item, int customerContactId)
@@ -238,6 +238,7 @@ namespace Telrino.OnTime.Services
                     case Tokens.SpecificUsers:
                         return string.Empty;
                     default:
+                        sb.Length -= or.Length;
                         continue;
                 }
                 or = " OR ";

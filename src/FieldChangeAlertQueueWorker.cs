@@ -98,7 +98,10 @@ namespace Telrino.OnTime.Services
                 Alert alert = _alerts.GetAlert(queueItem.AlertId);
 
                 if (alert == null)
+                {
+                    _queueHandler.Delete(queueItem.FieldChangeAlertQueueId);
                     return;
+                }
 
                 if (alert.RunProcess)
                 {

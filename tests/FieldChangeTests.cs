@@ -32,6 +32,7 @@ namespace Telrino.OnTime.Services.Tests
                              + "(1, 0, 0, 1, 'ontime@test', '[AlertName]: [Title]', 'Engineers: [Title] is [State]'), (1, 1, 0, 1, 'ontime@test', '[AlertName]', 'Customers: [Title]')");
             TestData.Sql("INSERT INTO Alerts (Name, TriggerType, NotificationListId, RunProcess, ProcessPath, ProcessArguments) VALUES ('Changed', 2, 1, true, '/bin/sh', @p0)",
                          "-c \"echo [ItemId] > " + ProcessOutput + "\"");
+            TestData.Sql("INSERT INTO FieldChangeAlertQueue (AlertId, ItemId) VALUES (99, 7)"); // its alert was deleted
             TestData.Sql("INSERT INTO FieldChangeAlertQueue (AlertId, ItemId, ItemType, AlertDetailsXML) VALUES (1, 7, 0, @p0)", Details);
         }
 
@@ -65,7 +66,7 @@ namespace Telrino.OnTime.Services.Tests
             System.Console.SetError(error);
             try
             {
-                TestData.Run(Worker(), () => error.ToString().Contains("FieldChangeAlertQueueId: 1"));
+                TestData.Run(Worker(), () => error.ToString().Contains("FieldChangeAlertQueueId: 2"));
             }
             finally
             {
