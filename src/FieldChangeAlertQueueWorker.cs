@@ -115,25 +115,25 @@ namespace Telrino.OnTime.Services
                 {
                     NotificationList notificationList = _notificationLists.GetNotificationList(alert.NotificationListId);
 
-                    if (notificationList is object)
+                    if (notificationList != null)
                     {
                         List<FieldChangeAlertDetails> alertDetails = Utils.DeserializeGenericList<FieldChangeAlertDetails>(queueItem.AlertDetailsXML);
 
-                        Mail email = Mail.CreateInstance();
+                        Mail mail = Mail.CreateInstance();
 
-                        if (email is object)
+                        if (mail != null)
                         {
                             // If the item is not found, no mail goes out but the queue row is
                             // still deleted.
                             OnTimeItem item = OnTimeItems.GetOnTimeItems(queueItem.ItemType).GetByItemId(queueItem.ItemId);
 
-                            if (item is object)
+                            if (item != null)
                             {
                                 // Each user type gets its own message and template; a type with no
                                 // entries in the list sends nothing.
-                                SendNotificationMessage(UserTypes.Engineer, notificationList, email, alertDetails, alert.Name, item);
-                                SendNotificationMessage(UserTypes.Customer, notificationList, email, alertDetails, alert.Name, item);
-                                SendNotificationMessage(UserTypes.SpecificEmail, notificationList, email, alertDetails, alert.Name, item);
+                                SendNotificationMessage(UserTypes.Engineer, notificationList, mail, alertDetails, alert.Name, item);
+                                SendNotificationMessage(UserTypes.Customer, notificationList, mail, alertDetails, alert.Name, item);
+                                SendNotificationMessage(UserTypes.SpecificEmail, notificationList, mail, alertDetails, alert.Name, item);
                             }
                         }
                     }
@@ -166,7 +166,7 @@ namespace Telrino.OnTime.Services
 
             IMailMessage message = Mail.CreateMessageInstance();
 
-            if (message is null)
+            if (message == null)
                 return;
 
             // SpecificEmail has no template of its own and uses the Engineer template.
@@ -200,17 +200,17 @@ namespace Telrino.OnTime.Services
                 }
                 else if (userType == UserTypes.Customer)
                 {
-                    string cEmailAddress = _alertUtils.GetCustomerContactEmailAddress(item, d.UserId);
-                    if (!string.IsNullOrEmpty(cEmailAddress))
-                        message.EmailTo.Add(cEmailAddress);
+                    string customerEmailAddress = _alertUtils.GetCustomerContactEmailAddress(item, d.UserId);
+                    if (!string.IsNullOrEmpty(customerEmailAddress))
+                        message.EmailTo.Add(customerEmailAddress);
                 }
                 else
                 {
                     // An exception here propagates to ProcessItem, so the queue row is not
                     // deleted.
-                    var eEmailAddress = _alertUtils.GetUserEmailAddress(item, d.UserId); // throws if user is not found
-                    if (!string.IsNullOrEmpty(eEmailAddress))
-                        message.EmailTo.Add(_alertUtils.GetUserEmailAddress(item, d.UserId));
+                    var userEmailAddress = _alertUtils.GetUserEmailAddress(item, d.UserId);
+                    if (!string.IsNullOrEmpty(userEmailAddress))
+                        message.EmailTo.Add(userEmailAddress);
                 }
             }
 
