@@ -88,9 +88,9 @@ namespace Telrino.OnTime.Services
             }
             catch (Exception ex)
             {
-                var htContextInfo = new Dictionary<string, string>(1);
-                htContextInfo.Add("AlertId", item.AlertId.ToString());
-                ExceptionManager.Publish(ex, htContextInfo);
+                var contextInfo = new Dictionary<string, string>(1);
+                contextInfo.Add("AlertId", item.AlertId.ToString());
+                ExceptionManager.Publish(ex, contextInfo);
             }
             finally
             {
@@ -266,19 +266,19 @@ namespace Telrino.OnTime.Services
             emailMessage.EmailFrom = notificationTemplate.EmailFrom;
             emailMessage.MessageType = notificationTemplate.MessageType;
 
-            var dsTokensByEmail = _alertUtils.GetEmailsByToken(notificationList, ds, alert.ItemType.ToFieldRecordType(), userType);
+            var emailsByToken = _alertUtils.GetEmailsByToken(notificationList, ds, alert.ItemType.ToFieldRecordType(), userType);
 
             if (sendConsolidated)
             {
-                var dsTokensByUser = _alertUtils.GetTokensByUser(dsTokensByEmail);
-                if (dsTokensByUser != null && dsTokensByUser.Count > 0)
+                var tokensByUser = _alertUtils.GetTokensByUser(emailsByToken);
+                if (tokensByUser != null && tokensByUser.Count > 0)
                 {
                     var origRowFilter = ds.Tables[0].DefaultView.RowFilter;
                     var rowFilterBuilder = new StringBuilder();
-                    foreach (var email in dsTokensByUser.Keys)
+                    foreach (var email in tokensByUser.Keys)
                     {
                         rowFilterBuilder.Remove(0, rowFilterBuilder.Length);
-                        rowFilterBuilder.Append(_alertUtils.GetRowFilterFromTokens(email.Key, dsTokensByUser[email], alert.ItemType));
+                        rowFilterBuilder.Append(_alertUtils.GetRowFilterFromTokens(email.Key, tokensByUser[email], alert.ItemType));
                         
                         if (!sendRepeat && previousUsers != null && previousUsers.ContainsKey(email.Value) && previousUsers[email.Value].Count > 0)
                         {
@@ -288,15 +288,15 @@ namespace Telrino.OnTime.Services
                                 rowFilterBuilder.Append(") AND ");
                             }
                             rowFilterBuilder.AppendFormat("{0} NOT IN (", idField);
-                            var firstId = false;
+                            var notFirstId = false;
                             foreach (var id in previousUsers[email.Value])
                             {
-                                if (firstId)
+                                if (notFirstId)
                                 {
                                     rowFilterBuilder.Append(",");
                                 }
                                 rowFilterBuilder.Append(id);
-                                firstId = true;
+                                notFirstId = true;
                             }
                             rowFilterBuilder.Append(")");
                         }
@@ -340,19 +340,19 @@ namespace Telrino.OnTime.Services
             foreach (DataRowView row in ds.Tables[0].DefaultView)
             {
                 emailMessage.EmailTo.Clear();
-                if (dsTokensByEmail.ContainsKey(Tokens.SpecificUsers)) {
-                    emailMessage.EmailTo.AddRange(dsTokensByEmail[Tokens.SpecificUsers].Values);
+                if (emailsByToken.ContainsKey(Tokens.SpecificUsers)) {
+                    emailMessage.EmailTo.AddRange(emailsByToken[Tokens.SpecificUsers].Values);
                 }
                 foreach (var token in tokens.Keys)
                 {
-                    if (dsTokensByEmail.ContainsKey(token) && ds.Tables[0].Columns.Contains(tokens[token]))
+                    if (emailsByToken.ContainsKey(token) && ds.Tables[0].Columns.Contains(tokens[token]))
                     {
                         var id = (int)row[tokens[token]];
-                        if (id > 0 && dsTokensByEmail[token].ContainsKey(id) && !(dsTokensByEmail.ContainsKey(Tokens.SpecificUsers) && dsTokensByEmail[Tokens.SpecificUsers].ContainsKey(id)))
+                        if (id > 0 && emailsByToken[token].ContainsKey(id) && !(emailsByToken.ContainsKey(Tokens.SpecificUsers) && emailsByToken[Tokens.SpecificUsers].ContainsKey(id)))
                         {
-                            if (!emailMessage.EmailTo.Contains(dsTokensByEmail[token][id]))
+                            if (!emailMessage.EmailTo.Contains(emailsByToken[token][id]))
                             {
-                                emailMessage.EmailTo.Add(dsTokensByEmail[token][id]);
+                                emailMessage.EmailTo.Add(emailsByToken[token][id]);
                             }
                         }
                     }
