@@ -49,14 +49,14 @@ namespace Telrino.OnTime.Services
 
         public string GetCustomerContactEmailAddress(OnTimeItem item, int customerContactId)
         {
-            string cc = Tokens.GetSpecialTokenValue(item, (WikiPage)null, customerContactId);
+            string value = Tokens.GetSpecialTokenValue(item, null, customerContactId);
 
-            if (cc.Length > 0)
+            if (value.Length > 0)
             {
-                int c = 0;
-                if (!int.TryParse(cc, out c)) return string.Empty;
-                if (c > 0)
-                    return GetEmailByCustomerContactId(c);
+                int contactId = 0;
+                if (!int.TryParse(value, out contactId)) return string.Empty;
+                if (contactId > 0)
+                    return GetEmailByCustomerContactId(contactId);
                 return string.Empty;
             }
 
@@ -70,13 +70,13 @@ namespace Telrino.OnTime.Services
 
             foreach (DataRowView dataRowView in ds.Tables[0].DefaultView)
             {
-                var email = GetUserEmailAddresses(dataRowView.Row, itemType, userId, emailAddress);
+                var email = GetUserEmailAddress(dataRowView.Row, itemType, userId, emailAddress);
                 if (!values.Contains(email)) values.Add(email);
             }
             return values;
         }
 
-        public string GetUserEmailAddresses(DataRow dr, Items.ItemTypes itemType, int userId, String emailAddress)
+        public string GetUserEmailAddress(DataRow dr, Items.ItemTypes itemType, int userId, String emailAddress)
         {
             var value = Tokens.GetSpecialTokenValue(dr, itemType.ToFieldRecordType(), userId.ToString());
             if (value == userId.ToString())
@@ -90,27 +90,27 @@ namespace Telrino.OnTime.Services
         public string GetUserEmailAddress(OnTimeItem item, int userId)
         {
             var email = string.Empty;
-            string us = Tokens.GetSpecialTokenValue(item, (WikiPage)null, userId);
-            if (us.Length > 0)
+            string value = Tokens.GetSpecialTokenValue(item, null, userId);
+            if (value.Length > 0)
             {
-                int u = 0;
+                int id = 0;
                 try
                 {
-                    u = int.Parse(us);
+                    id = int.Parse(value);
                 }
                 catch
                 {
                 }
-                if (u > 0)
+                if (id > 0)
                 {
-                    string ue = GetEmailByUserId(u);
-                    if (ue == null || ue.Length == 0)
+                    string userEmail = GetEmailByUserId(id);
+                    if (userEmail == null || userEmail.Length == 0)
                     {
                         email = "";
                     }
                     else
                     {
-                        email = ue;
+                        email = userEmail;
                     }
                 }
                 else
